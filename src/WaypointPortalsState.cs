@@ -293,7 +293,10 @@ namespace WaypointPortals
             }
 
             for (int i = 0; i < removeIds.Count; i++)
+            {
                 _portalPins.Remove(removeIds[i]);
+                _portalData.Remove(removeIds[i]);
+            }
         }
 
         internal static void Maintenance()
