@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
@@ -21,7 +20,7 @@ namespace WaypointPortals
         // MP-safe: do NOT use Object.FindObjectsOfType (can corrupt ZDO enumerators).
         private static System.Reflection.FieldInfo _objectsByIDField;
 
-        private static System.Collections.Generic.IEnumerable<ZDO> EnumerateAllZDOs()
+        private static IEnumerable<ZDO> EnumerateAllZDOs()
         {
             var zdoman = ZDOMan.instance;
             if (zdoman == null)
@@ -30,7 +29,7 @@ namespace WaypointPortals
             if (_objectsByIDField == null)
                 _objectsByIDField = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
 
-            var dict = _objectsByIDField?.GetValue(zdoman) as System.Collections.Generic.Dictionary<ZDOID, ZDO>;
+            var dict = _objectsByIDField?.GetValue(zdoman) as Dictionary<ZDOID, ZDO>;
             if (dict == null)
                 yield break;
 

@@ -16,7 +16,7 @@ namespace WaypointPortals
         // MP-safe: do NOT use Object.FindObjectsOfType (can corrupt ZDO enumerators).
         private static System.Reflection.FieldInfo _objectsByIDField;
 
-        private static System.Collections.Generic.IEnumerable<ZDO> EnumerateAllZDOs()
+        private static IEnumerable<ZDO> EnumerateAllZDOs()
         {
             var zdoman = ZDOMan.instance;
             if (zdoman == null)
@@ -25,7 +25,7 @@ namespace WaypointPortals
             if (_objectsByIDField == null)
                 _objectsByIDField = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
 
-            var dict = _objectsByIDField?.GetValue(zdoman) as System.Collections.Generic.Dictionary<ZDOID, ZDO>;
+            var dict = _objectsByIDField?.GetValue(zdoman) as Dictionary<ZDOID, ZDO>;
             if (dict == null)
                 yield break;
 
@@ -146,7 +146,7 @@ namespace WaypointPortals
                 if (_minimapPinsField == null)
                     _minimapPinsField = AccessTools.Field(typeof(Minimap), "m_pins");
 
-                var list = _minimapPinsField?.GetValue(Minimap.instance) as System.Collections.Generic.IList<Minimap.PinData>;
+                var list = _minimapPinsField?.GetValue(Minimap.instance) as IList<Minimap.PinData>;
                 return list != null && list.Contains(pin);
             }
             catch
@@ -155,12 +155,12 @@ namespace WaypointPortals
             }
         }
 
-        internal static void RemovePinsNotIn(System.Collections.Generic.HashSet<ZDOID> validIds)
+        internal static void RemovePinsNotIn(HashSet<ZDOID> validIds)
         {
             if (Minimap.instance == null || validIds == null)
                 return;
 
-            System.Collections.Generic.List<ZDOID> removeIds = new System.Collections.Generic.List<ZDOID>();
+            List<ZDOID> removeIds = new List<ZDOID>();
 
             foreach (var kv in _portalPins)
             {
@@ -270,7 +270,7 @@ namespace WaypointPortals
             if (zdoman == null)
                 return;
 
-            System.Collections.Generic.List<ZDOID> removeIds = new System.Collections.Generic.List<ZDOID>();
+            List<ZDOID> removeIds = new List<ZDOID>();
 
             foreach (var kv in _portalPins)
             {
@@ -308,7 +308,7 @@ namespace WaypointPortals
             if (Minimap.instance == null)
                 return;
 
-            var entries = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<ZDOID, PortalData>>(_portalData);
+            var entries = new List<KeyValuePair<ZDOID, PortalData>>(_portalData);
 
             foreach (var kv in entries)
                 AddOrUpdatePortalPinFromData(kv.Key, kv.Value.Position, kv.Value.Name);
