@@ -16,9 +16,7 @@ namespace WaypointPortals
                     WaypointPortalsServer.SyncPortalsToLocalPlayer();
                     return;
                 }
-                {
-                    WaypointPortalsClient.RequestSync(force: false);
-                }
+                WaypointPortalsClient.RequestSync(force: false);
             }
         }
     }

@@ -31,9 +31,8 @@ namespace WaypointPortals
 
             foreach (var kv in dict)
             {
-                var z = kv.Value;
-                if (z != null)
-                    yield return z;
+                if (kv.Value != null)
+                    yield return kv.Value;
             }
         }
 
