@@ -42,7 +42,7 @@ namespace WaypointPortals.Tests
         private static List<Minimap.PinData> Pins() => (List<Minimap.PinData>)AccessTools.Field(typeof(Minimap), "m_pins").GetValue(Minimap.instance);
 
         [Fact]
-        public void J1_PluginLoadsPatchesAndUnpatchesOnDestroy()
+        public void PluginLoadsPatchesAndUnpatchesOnDestroy()
         {
             Assert.Contains("Waypoint Portals 1.3.0 loaded", _output.ToString());
             Play("portal Lone 0 0");
@@ -55,7 +55,7 @@ namespace WaypointPortals.Tests
         }
 
         [Fact]
-        public void J2_EachPortalHasOnePinNamedByItsTag()
+        public void EachPortalHasOnePinNamedByItsTag()
         {
             string pins = Play("portal Home 0 0", "portal Mine 100 50", "rename Mine Ore", "pins");
             Assert.Contains("2 pin(s)", pins);
@@ -70,7 +70,7 @@ namespace WaypointPortals.Tests
         }
 
         [Fact]
-        public void J3_EveryPortalIsConnected()
+        public void EveryPortalIsConnected()
         {
             string portals = Play("portal Home 0 0", "portal Mine 100 50", "portals");
             Assert.Contains("portal Home at (0.00, 0.00, 0.00) connected", portals);
@@ -78,14 +78,14 @@ namespace WaypointPortals.Tests
         }
 
         [Fact]
-        public void J4_UsingAPortalOpensTheLargeMapInsteadOfTeleporting()
+        public void UsingAPortalOpensTheLargeMapInsteadOfTeleporting()
         {
             string shown = Play("portal Twin 0 0", "portal Twin 100 0", "use Twin", "where");
             Assert.Contains("player at (0.00, 0.00, 0.00) facing 0 map Large", shown);
         }
 
         [Fact]
-        public void J5_ClickNearAPinTeleportsInFrontOfThatPortal()
+        public void ClickNearAPinTeleportsInFrontOfThatPortal()
         {
             string shown = Play("portal Home 0 0", "portal Mine 100 50 90", "use Home", "click 250 50", "where");
             Assert.Contains("player at (104.00, 0.50, 50.00) facing 90 map Small", shown);
@@ -96,7 +96,7 @@ namespace WaypointPortals.Tests
         }
 
         [Fact]
-        public void J5_ClickFarFromPinsOrAfterTheMapClosesIsTheMapsOwn()
+        public void ClickFarFromPinsOrAfterTheMapClosesIsTheMapsOwn()
         {
             string shown = Play("portal Home 0 0", "portal Mine 100 50", "use Home", "click 500 500", "where");
             Assert.Contains("Map: clicked at (500.00, 0.00, 500.00)", shown);
@@ -108,7 +108,7 @@ namespace WaypointPortals.Tests
         }
 
         [Fact]
-        public void J6_CarryingOreTheClickIsRefusedAndEndsTheChoice()
+        public void CarryingOreTheClickIsRefusedAndEndsTheChoice()
         {
             string shown = Play("portal Home 0 0", "portal Mine 100 50", "carry ore", "use Home", "click 100 50", "click 100 50", "where");
             Assert.Contains("Message (Center): $msg_noteleport_carry", shown);
@@ -117,7 +117,7 @@ namespace WaypointPortals.Tests
         }
 
         [Fact]
-        public void J7_TheHostsMapLoadsPortalsFromTheWorldsZDOs()
+        public void TheHostsMapLoadsPortalsFromTheWorldsZDOs()
         {
             Play("portal Home 0 0", "portal Gone 10 0", "destroy Gone");
             // A portal of the world that is not loaded near the player.
@@ -130,7 +130,7 @@ namespace WaypointPortals.Tests
         }
 
         [Fact]
-        public void J10_ANewSessionClearsPinsAndChoiceAndRegistersRpcs()
+        public void ANewSessionClearsPinsAndChoiceAndRegistersRpcs()
         {
             Play("portal Home 0 0", "use Home");
             Game.Run("quit");

@@ -63,7 +63,7 @@ namespace WaypointPortals.Tests
         private static string Port(HostProcess server) => Regex.Match(server.Until("listening on"), @"127\.0\.0\.1:(\d+)").Groups[1].Value;
 
         [Fact]
-        public void J8_AClientGetsEveryPortalOfTheServerAndTeleportsToAFarOne()
+        public void AClientGetsEveryPortalOfTheServerAndTeleportsToAFarOne()
         {
             using var server = new HostProcess("server", "0");
             string port = Port(server);
@@ -82,7 +82,7 @@ namespace WaypointPortals.Tests
         }
 
         [Fact]
-        public void J9_PortalsBuiltRenamedOrDestroyedOnTheHostShowOnTheClient()
+        public void PortalsBuiltRenamedOrDestroyedOnTheHostShowOnTheClient()
         {
             using var host = new HostProcess("host", "0");
             string port = Port(host);
